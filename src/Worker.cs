@@ -42,9 +42,15 @@ namespace DNSProbe
                 bool passed = true;
 
                 try {
-                    // Get host by domain name or human readable IP
+                    // Get host by domain name or human readable IP; an IP without a reverse
+                    // record stands for itself, as its lookup needs no DNS
+                    string address = _config.GetValue<string>("Address", "pool.ntp.org");
                     IPHostEntry entry;
-                    entry = Dns.GetHostEntry (_config.GetValue<string>("Address", "pool.ntp.org"));
+                    try {
+                        entry = Dns.GetHostEntry (address);
+                    } catch (SocketException e) when (e.SocketErrorCode == SocketError.HostNotFound && IPAddress.TryParse(address, out IPAddress ip)) {
+                        entry = new IPHostEntry { HostName = address, AddressList = new[] { ip } };
+                    }
                     IPAddress[] list = entry.AddressList;
                     _logger.LogInformation("Host name : " + entry.HostName);
 
@@ -92,6 +98,7 @@ namespace DNSProbe
                     // machine is still up.
                     reboot = Process.Start("/usr/bin/reboot", "now");
                     reboot.WaitForExit();
+                    reboot.Dispose();
                 }
 
                 await Task.Delay (int.Parse(_config.GetValue<string>("Interval", "10000").Trim()), stoppingToken);

@@ -30,17 +30,19 @@ namespace DNSProbe.Tests
             }
         }
 
-        [Fact]
-        public async Task ProbeLogsHostAndAddressesEveryInterval()
+        [Theory]
+        [InlineData("localhost", "localhost", "127.0.0.1")]
+        [InlineData("127.0.0.2", "127.0.0.2", "127.0.0.2")] // no reverse record
+        public async Task ProbeLogsHostAndAddressesEveryInterval(string address, string hostName, string ip)
         {
-            using IHost host = Start("0", "100", "localhost");
+            using IHost host = Start("0", "100", address);
             FakeLogCollector logs = host.Services.GetFakeLogCollector();
-            await Until(() => logs.GetSnapshot().Count(r => r.Message == "Host name : localhost") >= 2);
+            await Until(() => logs.GetSnapshot().Count(r => r.Message == "Host name : " + hostName) >= 2);
             await host.StopAsync();
 
             var records = logs.GetSnapshot();
-            Assert.True(records.Count(r => r.Message == "Host name : localhost") >= 2);
-            Assert.Contains(records, r => r.Message == "127.0.0.1");
+            Assert.True(records.Count(r => r.Message == "Host name : " + hostName) >= 2);
+            Assert.Contains(records, r => r.Message == ip);
             Assert.DoesNotContain(records, r => r.Level == LogLevel.Critical);
         }
 
