@@ -66,25 +66,25 @@ namespace DNSProbe
                    }
 
                 } catch (SocketException e) {
-                    _logger.LogError($"{nameof(SocketException)}" + " caught!!!");
+                    _logger.LogError($"{nameof(SocketException)} caught!!!");
                     _logger.LogError("Source : " + e.Source );
                     _logger.LogError("Message : " + e.Message);
                     passed = false;
 
                 } catch (ArgumentNullException e) {
-                    _logger.LogError($"{nameof(ArgumentNullException)}" + " caught!!!");
+                    _logger.LogError($"{nameof(ArgumentNullException)} caught!!!");
                     _logger.LogError("Source : " + e.Source );
                     _logger.LogError("Message : " + e.Message);
                     passed = false;
 
                 } catch (NullReferenceException e) {
-                    _logger.LogError($"{nameof(NullReferenceException)}" + " caught!!!");
+                    _logger.LogError($"{nameof(NullReferenceException)} caught!!!");
                     _logger.LogError("Source : " + e.Source );
                     _logger.LogError("Message : " + e.Message);
                     passed = false;
 
                 } catch(Exception e) {
-                    _logger.LogError($"{nameof(Exception)}" + " caught!!!");
+                    _logger.LogError($"{nameof(Exception)} caught!!!");
                     _logger.LogError("Source : " + e.Source );
                     _logger.LogError("Message : " + e.Message);
                     passed = false;
